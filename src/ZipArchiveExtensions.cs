@@ -33,9 +33,9 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                 // Entries may list a file before its folder, so the parent folder is created per
                 // entry rather than relying on directory entries.
                 string destinationFile = Path.GetDirectoryName(completeFileName);
-                if (!Directory.Exists(destinationFile))
+                if (!System.IO.Directory.Exists(destinationFile))
                 {
-                    Directory.CreateDirectory(destinationFile);
+                    System.IO.Directory.CreateDirectory(destinationFile);
                 }
 
                 // Extract file
