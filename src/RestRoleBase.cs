@@ -446,7 +446,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
         public override IRoleSpecificCreationPage CreateSpecificCreationPage(
             Lantedor.Epsilon.Common.Interfaces.Workspace.IWorkspace workspace, Guid guidEntity)
         {
-            return new CreationWizardPage();
+            return new CreationWizardPage(guidEntity);
         }
 
         public override List<global::Platform.Interfaces.UI.Pages.IEntityConfigurationPage> CreateAdditionalConfigurationPages(

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
 using Lantedor.ServiceModel;
+using Lantedor.ServiceModel.GSpot;
 using Lantedor.Sdk.Rest.Client.Role;
 using Lantedor.Sentinel.Common.Enumerations;
 using Lantedor.Sentinel.Common.Interfaces.Role;
@@ -60,9 +61,13 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Configuration
         public string XmlInfo => SelectedPluginType.DefaultConfig;
         public IDatabaseConfiguration DatabaseConfiguration => null;
         public event Action<bool> ValidStateChanged;
-        public CreationWizardPage()
+        public CreationWizardPage(Guid serverId)
         {
             InitializeComponent();
+            // The platform's plug-in registry, reached in the server's interface domain; the list
+            // of installed plug-ins arrives in OnPluginDescriptorListReceived.
+            m_service = ServicePortal.CreateServiceDomainProxy(GSpotProtocol.CreateUri(serverId, "InterfaceDomain"))?.CreateServiceProxy<IRestService>("RestService");
+            ServiceProxy.BeginCall(m_service, service => service.GetPluginDescriptorList(), OnPluginDescriptorListReceived);
         }
 
 	    #region Methods

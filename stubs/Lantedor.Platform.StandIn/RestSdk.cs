@@ -295,6 +295,8 @@ namespace Lantedor.Synergis.Common.Interfaces.Services
     public interface IRestService
     {
         RestRoleDescriptor GetPluginDescriptor(Guid pluginGuid);
+
+        List<RestRoleDescriptor> GetPluginDescriptorList();
     }
 
     /// <summary>The platform's registry of the installed REST plug-ins.</summary>
@@ -303,5 +305,7 @@ namespace Lantedor.Synergis.Common.Interfaces.Services
         public List<RestRoleDescriptor> Descriptors { get; } = new();
 
         public RestRoleDescriptor GetPluginDescriptor(Guid pluginGuid) => Descriptors.FirstOrDefault(x => x.PluginGuid == pluginGuid);
+
+        public List<RestRoleDescriptor> GetPluginDescriptorList() => Descriptors.ToList();
     }
 }

@@ -90,6 +90,14 @@ namespace Lantedor.ServiceModel
             }
         }
 
+        /// <summary>Starts the call on the proxy on another thread; the callback gets it when it has ended.</summary>
+        public static IAsyncResult BeginCall<T>(T proxy, Func<T, object> call, AsyncCallback callback)
+        {
+            var task = Task.Run(() => call(proxy));
+            task.ContinueWith(x => callback?.Invoke(x));
+            return task;
+        }
+
         /// <summary>The result of a call started asynchronously on a proxy.</summary>
         public static object EndCall(IAsyncResult asyncResult) => ((Task<object>)asyncResult).GetAwaiter().GetResult();
     }
