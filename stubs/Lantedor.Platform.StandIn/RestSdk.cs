@@ -208,8 +208,6 @@ namespace Lantedor.Sdk.Rest.Client.Connection
         /// <summary>Raised with the id, type and flags of an entity that the streamer reports changed.</summary>
         public event Action<Guid, string, uint> EntityInvalidated;
 
-        private EventFilter m_streamerFilter;
-
         public async Task<RestResponse> ExecuteRequestAsync(string url, string verb, string body = null)
         {
             using var request = new HttpRequestMessage(new HttpMethod(verb), url);
@@ -222,14 +220,10 @@ namespace Lantedor.Sdk.Rest.Client.Connection
             return new RestResponse((int)response.StatusCode, await response.Content.ReadAsStringAsync());
         }
 
-        /// <summary>The streamer of the stand-in API sends nothing: no entity is ever reported.</summary>
+        /// <summary>The stand-in API has no streamer: no entity is ever reported.</summary>
         public Task StartStreamerAsync() => Task.CompletedTask;
 
-        public Task SetStreamerFilterAsync(EventFilter filter)
-        {
-            m_streamerFilter = filter;
-            return Task.CompletedTask;
-        }
+        public Task SetStreamerFilterAsync(EventFilter filter) => Task.CompletedTask;
     }
 }
 

@@ -73,8 +73,6 @@ namespace Lantedor.Synergis.Routables.Actions.Diagnostic
         public string Message { get; }
         public string Details { get; }
         public string Context { get; init; }
-
-        public override string ToString() => $"{Context}: {Result} {Message}";
     }
 
     public sealed class DiagnosticResponse

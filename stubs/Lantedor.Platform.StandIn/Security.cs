@@ -35,9 +35,6 @@ namespace Lantedor.Platform.Interfaces.DatastoreProxy.Workflows.Claims
 {
     public sealed class GlobalTokenCacheRequestParameters
     {
-        internal GlobalTokenCacheRequestParameters(List<Guid> audiences) => Audiences = audiences;
-
-        public List<Guid> Audiences { get; }
     }
 }
 
@@ -45,11 +42,11 @@ namespace Lantedor.Platform.Security.Claims
 {
     public sealed class WebTokenDescriptor
     {
-        private readonly List<Guid> m_audiences;
+        public WebTokenDescriptor(List<Guid> audiences)
+        {
+        }
 
-        public WebTokenDescriptor(List<Guid> audiences) => m_audiences = audiences;
-
-        public GlobalTokenCacheRequestParameters CreateRequest() => new(m_audiences);
+        public GlobalTokenCacheRequestParameters CreateRequest() => new();
     }
 }
 
@@ -74,17 +71,15 @@ namespace Lantedor.Platform.Security.STS.WebServer
 {
     public sealed class AuthWebServerConfiguration
     {
-        internal AuthWebServerConfiguration(ServiceDomain serviceDomain, string applicationPath, X509Certificate2 certificate, int port)
+        internal AuthWebServerConfiguration(ServiceDomain serviceDomain, string applicationPath, int port)
         {
             ServiceDomain = serviceDomain;
             ApplicationPath = applicationPath;
-            Certificate = certificate;
             Port = port;
         }
 
         public ServiceDomain ServiceDomain { get; }
         public string ApplicationPath { get; }
-        public X509Certificate2 Certificate { get; }
         public int Port { get; }
     }
 
@@ -113,7 +108,7 @@ namespace Lantedor.Platform.Security.STS.WebServer
     public static class WebAuthenticationUtilities
     {
         public static Task<AuthWebServerConfiguration> CreateServerConfigurationAsync(ServiceDomain serviceDomain, string applicationPath, X509Certificate2 certificate, int port) =>
-            Task.FromResult(new AuthWebServerConfiguration(serviceDomain, applicationPath, certificate, port));
+            Task.FromResult(new AuthWebServerConfiguration(serviceDomain, applicationPath, port));
 
         public static IAuthWebServer CreateServer(AuthWebServerConfiguration configuration) => new AuthWebServer(configuration);
     }

@@ -48,13 +48,8 @@ namespace Lantedor.RoleManagement.Utilities.Controls
         {
         }
 
-        public IBORole Role { get; private set; }
-        public DatabaseTypes DatabaseType { get; private set; }
-
         public void Initialize(IWorkspace workspace, IBORole role, DatabaseTypes databaseType)
         {
-            Role = role;
-            DatabaseType = databaseType;
         }
     }
 }

@@ -84,12 +84,10 @@ namespace Lantedor.RoleManagement.Utilities.DatabaseManagement
     public abstract class DatabaseStateMachine : IDisposable
     {
         private readonly DatabaseStateFactory m_stateFactory = new();
-        private readonly ILogger m_logger;
 
         protected DatabaseStateMachine(DatabaseTypes databaseType, int expectedDatabaseVersion, ILogger logger)
         {
             ExpectedVersion = expectedDatabaseVersion;
-            m_logger = logger;
             OverrideDatabaseStates(m_stateFactory);
         }
 

@@ -27,22 +27,18 @@ namespace Lantedor.Windows.Controls.WebBrowsers.Chrome
 {
     public sealed class WebBrowserEngineSettings
     {
-        public string CachePath { get; private set; }
-        public bool Incognito { get; private set; }
-
-        public static WebBrowserEngineSettings GetIncognitoModeSettings(string cachePath) => new() { CachePath = cachePath, Incognito = true };
+        public static WebBrowserEngineSettings GetIncognitoModeSettings(string cachePath) => new();
     }
 
     public static class WebBrowserEngine
     {
-        public static WebBrowserEngineSettings Settings { get; private set; }
-
-        public static void Initialize(WebBrowserEngineSettings settings) => Settings = settings;
+        public static void Initialize(WebBrowserEngineSettings settings)
+        {
+        }
     }
 
     public sealed class JavascriptResponse
     {
-        public bool Success { get; init; }
         public object Result { get; init; }
     }
 

@@ -110,9 +110,11 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Tests
             var agent = platform.Agent();
             agent.OnStreamerConnected(true);
             Assert.True(agent.ReserveSlot("streams", "a", 0));
+            var restService = agent.RestService;
 
             platform.Plugin.TakeAgentDown(platform.Servers[0].EntityGuid);
 
+            Assert.False(restService.IsRunning);
             Assert.Null(agent.RestService);
             Assert.Equal(0, await platform.Plugin.GetSlotCount("streams"));
             Assert.Equal(Result.Warning, platform.Diagnostic("Create").Result);
