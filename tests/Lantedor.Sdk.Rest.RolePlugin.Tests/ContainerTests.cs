@@ -46,24 +46,12 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Tests
 
         private static async Task<RecordingPlugin> StartedAsync(TestPlatform platform)
         {
-            for (int i = 0; i < 200 && !RecordingPlugin.Started.ContainsKey(platform.Role.EntityGuid); i++)
-            {
-                await Task.Delay(25);
-            }
-
+            await TestPlatform.WaitUntilAsync(() => RecordingPlugin.Started.ContainsKey(platform.Role.EntityGuid));
             return RecordingPlugin.Started[platform.Role.EntityGuid];
         }
 
         private static bool ContainerRuns(TestPlatform platform) =>
             ServicePortal.CreateServiceDomainProxy(GSpotProtocol.CreateUri(platform.Servers[0].EntityGuid, "RestRolePluginContainer_" + platform.Role.EntityGuid)) != null;
-
-        private static async Task WaitUntilAsync(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-            {
-                await Task.Delay(25);
-            }
-        }
 
         [Fact]
         public async Task ReadyAgentStartsThePluginNamedByTheSubType()
@@ -110,7 +98,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Tests
             platform.Role.OwnedEntities.AddRange(new[] { ownApplication.EntityGuid, otherApplication.EntityGuid });
 
             plugin.Restart();
-            await WaitUntilAsync(() => agent.IsDisposed);
+            await TestPlatform.WaitUntilAsync(() => agent.IsDisposed);
 
             Assert.False(ContainerRuns(platform));
             Assert.True(agent.IsDisposed);
@@ -130,7 +118,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Tests
             var agent = platform.Agent();
             await ServicePortal.CreateServiceHostProxy(GSpotProtocol.CreateUri(platform.Servers[0].EntityGuid.ToString()))
                 .DestroyServiceDomainAsync(agent.ServiceDomain.ServiceDomainId);
-            await WaitUntilAsync(() => !ContainerRuns(platform));
+            await TestPlatform.WaitUntilAsync(() => !ContainerRuns(platform));
 
             Assert.False(ContainerRuns(platform));
         }

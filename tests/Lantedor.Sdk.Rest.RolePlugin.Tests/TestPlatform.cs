@@ -67,14 +67,19 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Tests
         public DiagnosticLogItem Diagnostic(string context, int server = 0) =>
             Plugin.HealthComponent.DiagnosticItems.TryGetValue((Servers[server].EntityGuid, context), out var item) ? item : null;
 
-        /// <summary>Waits until the diagnostic of that context meets the condition.</summary>
-        public async Task<DiagnosticLogItem> WaitForDiagnosticAsync(string context, Func<DiagnosticLogItem, bool> condition)
+        /// <summary>Waits (five seconds at most) until the condition holds.</summary>
+        public static async Task WaitUntilAsync(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && !condition(Diagnostic(context)); i++)
+            for (int i = 0; i < 200 && !condition(); i++)
             {
                 await Task.Delay(25);
             }
+        }
 
+        /// <summary>Waits until the diagnostic of that context meets the condition.</summary>
+        public async Task<DiagnosticLogItem> WaitForDiagnosticAsync(string context, Func<DiagnosticLogItem, bool> condition)
+        {
+            await WaitUntilAsync(() => condition(Diagnostic(context)));
             return Diagnostic(context);
         }
 
