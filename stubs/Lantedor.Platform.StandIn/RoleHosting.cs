@@ -287,12 +287,16 @@ namespace Lantedor.RoleManagement.Services
             OnAgentStateChanged(new StateChangedArgs(serverId, serverId, AgentProxyState.Normal));
         }
 
-        /// <summary>Host call: the agent is no longer ready.</summary>
-        public void TakeAgentDown(Guid agentId)
+        /// <summary>Host call: the agent is no longer ready; a lost agent is not told.</summary>
+        public void TakeAgentDown(Guid agentId, bool agentLost = false)
         {
             var agent = GetAgent(agentId);
             agent.IsReady = false;
-            ((IHostedAgent)agent.AgentService).SetReady(false);
+            if (!agentLost)
+            {
+                ((IHostedAgent)agent.AgentService).SetReady(false);
+            }
+
             OnAgentStateChanged(new StateChangedArgs(agentId, agent.ServerId, AgentProxyState.Offline));
         }
 

@@ -122,6 +122,18 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Tests
         }
 
         [Fact]
+        public async Task LostAgentLosesItsSlots()
+        {
+            await using var platform = new TestPlatform(servers: 2).Load();
+            Assert.True(platform.Agent(0).ReserveSlot("streams", "a", 0));
+            Assert.True(platform.Agent(1).ReserveSlot("streams", "b", 0));
+
+            platform.Plugin.TakeAgentDown(platform.Servers[0].EntityGuid, agentLost: true);
+
+            Assert.Equal(1, await platform.Plugin.GetSlotCount("streams"));
+        }
+
+        [Fact]
         public async Task AgentMapGivesEachAgentsProxyId()
         {
             await using var platform = new TestPlatform(servers: 2).Load();
