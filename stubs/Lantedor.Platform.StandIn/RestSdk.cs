@@ -1,8 +1,9 @@
 // Stand-in for the platform's REST SDK: the role's XML configuration, the REST web API that the
-// agent starts, its HTTP client, the agent's callback interface, the licence enums and converters
+// agent starts (in-process, no HTTP server), its HTTP client and streamer, the agent's callback interface, the licence enums and converters
 // and the platform's registry of installed REST plug-ins. Not the SDK's code; only what the
 // plug-in and the example call.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -85,9 +86,14 @@ namespace Lantedor.Sdk.Rest.Client.Role
 
 namespace Lantedor.Sdk.Rest.Role
 {
-    /// <summary>The REST web API of a role agent (or of the configuration tool): it keeps its arguments and gives its URL.</summary>
+    /// <summary>
+    /// The REST web API of a role agent (or of the configuration tool): it keeps its arguments, gives
+    /// its URL and, while it runs, can be found there by a streamer, whose connection it tells its callback.
+    /// </summary>
     public class RestService
     {
+        private static readonly ConcurrentDictionary<string, RestService> s_running = new();
+        private IRestServiceCallback m_callback;
         private int m_port;
         private int m_securePort;
         private string m_applicationPath;
@@ -109,14 +115,22 @@ namespace Lantedor.Sdk.Rest.Role
             m_applicationPath = applicationPath;
             m_port = port;
             m_securePort = securePort;
+            m_callback = callback;
             IsRunning = true;
+            s_running[GetUrl(false)] = this;
             return Task.CompletedTask;
         }
+
+        /// <summary>The API running at the URL, or null.</summary>
+        internal static RestService Find(string url) => s_running.TryGetValue(url, out var service) ? service : null;
+
+        internal void OnStreamerConnected() => m_callback?.OnStreamerConnected(true);
 
         public string GetUrl(bool secure) => $"{(secure ? "https" : "http")}://localhost:{(secure ? m_securePort : m_port)}/{m_applicationPath}/";
 
         public Task DisposeAsync()
         {
+            s_running.TryRemove(KeyValuePair.Create(GetUrl(false), this));
             IsRunning = false;
             return Task.CompletedTask;
         }
@@ -179,6 +193,7 @@ namespace Lantedor.Sdk.Rest.Interface.Roles
 namespace Lantedor.Sdk.Rest.Client.Connection
 {
     using Lantedor.Sdk.Rest.Client.Helpers;
+    using Lantedor.Sdk.Rest.Role;
 
     public sealed class RestResponse
     {
@@ -192,15 +207,17 @@ namespace Lantedor.Sdk.Rest.Client.Connection
         public string Body { get; }
     }
 
-    /// <summary>HTTP client of the REST web API, sending the token with each request.</summary>
+    /// <summary>HTTP client of the REST web API, sending the token with each request, and its streamer.</summary>
     public sealed class RestConnection
     {
         private readonly HttpClient m_client;
+        private readonly string m_restUrl;
 
         public enum StreamerType { None, SignalR }
 
         public RestConnection(string restUrl, string token, StreamerType streamerType = StreamerType.SignalR)
         {
+            m_restUrl = restUrl;
             m_client = new HttpClient { BaseAddress = new Uri(restUrl) };
             m_client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
         }
@@ -220,8 +237,18 @@ namespace Lantedor.Sdk.Rest.Client.Connection
             return new RestResponse((int)response.StatusCode, await response.Content.ReadAsStringAsync());
         }
 
-        /// <summary>The stand-in API has no streamer: no entity is ever reported.</summary>
-        public Task StartStreamerAsync() => Task.CompletedTask;
+        /// <summary>Connects the streamer to the API running at the URL, which tells its callback; no entity is ever reported.</summary>
+        public Task StartStreamerAsync()
+        {
+            var service = RestService.Find(m_restUrl);
+            if (service == null)
+            {
+                return Task.FromException(new HttpRequestException($"No REST web API runs at {m_restUrl}."));
+            }
+
+            service.OnStreamerConnected();
+            return Task.CompletedTask;
+        }
 
         public Task SetStreamerFilterAsync(EventFilter filter) => Task.CompletedTask;
     }
