@@ -1,7 +1,7 @@
 // Stand-in for the platform's REST SDK: the role's XML configuration, the REST web API that the
-// agent starts (in-process, no HTTP server), its HTTP client and streamer, the agent's callback interface, the licence enums and converters
-// and the platform's registry of installed REST plug-ins. Not the SDK's code; only what the
-// plug-in and the example call.
+// agent starts (in-process, no HTTP server), its HTTP client and streamer, the agent's callback
+// interface, the licence enums and converters and the platform's registry of installed REST
+// plug-ins. Not the SDK's code; only what the plug-in and the example call.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -211,13 +211,11 @@ namespace Lantedor.Sdk.Rest.Client.Connection
     public sealed class RestConnection
     {
         private readonly HttpClient m_client;
-        private readonly string m_restUrl;
 
         public enum StreamerType { None, SignalR }
 
         public RestConnection(string restUrl, string token, StreamerType streamerType = StreamerType.SignalR)
         {
-            m_restUrl = restUrl;
             m_client = new HttpClient { BaseAddress = new Uri(restUrl) };
             m_client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
         }
@@ -240,10 +238,11 @@ namespace Lantedor.Sdk.Rest.Client.Connection
         /// <summary>Connects the streamer to the API running at the URL, which tells its callback; no entity is ever reported.</summary>
         public Task StartStreamerAsync()
         {
-            var service = RestService.Find(m_restUrl);
+            string restUrl = m_client.BaseAddress.OriginalString;
+            var service = RestService.Find(restUrl);
             if (service == null)
             {
-                return Task.FromException(new HttpRequestException($"No REST web API runs at {m_restUrl}."));
+                return Task.FromException(new HttpRequestException($"No REST web API runs at {restUrl}."));
             }
 
             service.OnStreamerConnected();
