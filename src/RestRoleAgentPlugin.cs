@@ -147,6 +147,12 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                 m_datastoreProxy.EntityManager.EntityInvalidated -= OnProxyEntityInvalidated;
             }
 
+            if (m_authWebServer != null)
+            {
+                m_authWebServer.Dispose();
+                m_authWebServer = null;
+            }
+
             base.OnDispose();
         }
 

@@ -101,7 +101,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Tests
         }
 
         [Fact]
-        public async Task OpenIdServerIsStartedAndReplaced()
+        public async Task OpenIdServerIsStartedReplacedAndStoppedWithTheAgent()
         {
             await using var platform = new TestPlatform().Load();
             var agent = platform.Agent();
@@ -116,6 +116,10 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Tests
             Assert.True(second.IsRunning);
             Assert.Equal(("openid2", 9444), (second.Configuration.ApplicationPath, second.Configuration.Port));
             Assert.Same(agent.ServiceDomain, second.Configuration.ServiceDomain);
+
+            // Unloading the role stops the server with its agent.
+            await platform.DisposeAsync();
+            Assert.False(second.IsRunning);
         }
     }
 }
