@@ -60,8 +60,8 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Configuration {
         /// <param name="data"> The data. </param>
         public async Task SetJsonAsync(String data){
 
-            // Double all slash backslash to prevent particular wrong interpretation in js.
-            data = data.Replace("\\\\", "\\\\\\\\");
+            // Double every backslash, so the JS literal gives back the JSON's own escapes.
+            data = data.Replace("\\", "\\\\");
 
             // Double all slash quote to prevent particular wrong interpretation in js.
             data = data.Replace("\\\"", "\\\\\"");
