@@ -162,10 +162,8 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Configuration
                     if (htmlZipFileId != Guid.Empty)
                     {
                         // An unchanged zip id means there is nothing to do. The id is recorded
-                        // before downloading, so a failed download or extraction is not retried
-                        // for the same id.
+                        // once the page is loaded, so a failed download or extraction is retried.
                         if (m_loadedHtmlFileId == htmlZipFileId) return;
-                        m_loadedHtmlFileId = htmlZipFileId;
 
                         string tmpFolder = Path.GetTempPath();
                         // The extraction folder is the temp path plus the role GUID. It is deleted
@@ -207,6 +205,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Configuration
                             });
                         }
                         m_loadedHtmlStartPage = htmlStartPage;
+                        m_loadedHtmlFileId = htmlZipFileId;
                     }
                     else
                     {
