@@ -1,5 +1,5 @@
 using Lantedor.DatabaseManagement;
-using GS2 = Lantedor.Synergis.Routables.Notifications;
+using Notifications = Lantedor.Synergis.Routables.Notifications;
 using Lantedor.Diagnostics.Logging.Core;
 using Lantedor.RoleManagement.Security;
 using Lantedor.RoleManagement.Utilities.DatabaseManagement;
@@ -348,7 +348,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                             entity.SetRunningState(DateTime.UtcNow, RunningState.NotRunning);
                             if (entity.Type == EntityType.Application)
                             {
-                                ((entity as IBOApplication)).LoggedUser = Guid.Empty;
+                                (entity as IBOApplication).LoggedUser = Guid.Empty;
                             }
                         }
                     }
@@ -630,7 +630,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
             LogSeverity logLevel;
             switch (e.State)
             {
-                case GS2.DatabaseState.BackingUp:
+                case Notifications.DatabaseState.BackingUp:
                     {
                         diagnosticMessage = new WarningDiagnosticMessage(TLanguage.GetString(Constants.DATABASE_STATE_BACKING_UP));
                         result = Result.Warning;
@@ -638,7 +638,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Info;
                         break;
                     }
-                case GS2.DatabaseState.CleaningUp:
+                case Notifications.DatabaseState.CleaningUp:
                     {
                         diagnosticMessage = new WarningDiagnosticMessage(TLanguage.GetString(Constants.DATABASE_STATE_CLEANING_UP));
                         result = Result.Warning;
@@ -646,7 +646,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Info;
                         break;
                     }
-                case GS2.DatabaseState.Connected:
+                case Notifications.DatabaseState.Connected:
                     {
                         diagnosticMessage = new SuccessDiagnosticMessage("");
                         traceMessage = "Database connection established to " + m_database.ServerName + "\\" + m_database.DatabaseName;
@@ -654,7 +654,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         result = Result.Success;
                         break;
                     }
-                case GS2.DatabaseState.Creating:
+                case Notifications.DatabaseState.Creating:
                     {
                         diagnosticMessage = new WarningDiagnosticMessage(TLanguage.GetString(Constants.DATABASE_STATE_CREATING));
                         result = Result.Warning;
@@ -662,7 +662,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Info;
                         break;
                     }
-                case GS2.DatabaseState.Dropping:
+                case Notifications.DatabaseState.Dropping:
                     {
                         diagnosticMessage = new WarningDiagnosticMessage(TLanguage.GetString(Constants.DATABASE_STATE_DROPING));
                         result = Result.Warning;
@@ -670,7 +670,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Info;
                         break;
                     }
-                case GS2.DatabaseState.Restoring:
+                case Notifications.DatabaseState.Restoring:
                     {
                         diagnosticMessage = new WarningDiagnosticMessage(TLanguage.GetString(Constants.DATABASE_STATE_RESTORING));
                         result = Result.Warning;
@@ -678,7 +678,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Info;
                         break;
                     }
-                case GS2.DatabaseState.Starting:
+                case Notifications.DatabaseState.Starting:
                     {
                         diagnosticMessage = new WarningDiagnosticMessage(TLanguage.GetString(Constants.DATABASE_STATE_STARTING));
                         result = Result.Warning;
@@ -686,7 +686,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Info;
                         break;
                     }
-                case GS2.DatabaseState.Upgrading:
+                case Notifications.DatabaseState.Upgrading:
                     {
                         diagnosticMessage = new WarningDiagnosticMessage(TLanguage.GetString(Constants.DATABASE_STATE_UPGRADING));
                         result = Result.Warning;
@@ -694,7 +694,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Info;
                         break;
                     }
-                case GS2.DatabaseState.WaitingForUpgrade:
+                case Notifications.DatabaseState.WaitingForUpgrade:
                     {
                         diagnosticMessage = new WarningDiagnosticMessage(TLanguage.GetString(Constants.DATABASE_STATE_WAITING_FOR_UPGRADE));
                         result = Result.Warning;
@@ -702,7 +702,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Info;
                         break;
                     }
-                case GS2.DatabaseState.Disconnected:
+                case Notifications.DatabaseState.Disconnected:
                     {
                         diagnosticMessage = new ErrorDiagnosticMessage(string.Format(TLanguage.GetString(Constants.DATABASE_STATE_NO_CONNECTION),
                             m_database.ServerName, m_database.DatabaseName), null);
@@ -722,7 +722,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         }
                         break;
                     }
-                case GS2.DatabaseState.Error:
+                case Notifications.DatabaseState.Error:
                     {
                         diagnosticMessage = new ErrorDiagnosticMessage(string.Format(TLanguage.GetString(Constants.DATABASE_STATE_NO_CONNECTION),
                             m_database.ServerName, m_database.DatabaseName), null);
@@ -731,7 +731,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                         logLevel = LogSeverity.Error;
                         break;
                     }
-                case GS2.DatabaseState.ResolvingConflicts:
+                case Notifications.DatabaseState.ResolvingConflicts:
                     {
                         diagnosticMessage = new ErrorDiagnosticMessage(string.Format(TLanguage.GetString(Constants.DATABASE_STATE_RESOLVING_CONFLICTS), (m_database.ServerName + " - " + m_database.DatabaseName)), null);
                         result = Result.Warning;
@@ -766,10 +766,9 @@ namespace Lantedor.Sdk.Rest.RolePlugin
 
         private void OnRoleDatabaseCleanup(object sender, DatabaseCleanupEventArgs e)
         {
-            IDatabaseSupport databaseSupport = m_plugin;
             // Cleanup is passed on to the plugin with the name and retention period from the
             // layer.
-            databaseSupport?.DatabaseCleanup(e.Name, e.RetentionPeriod);
+            m_plugin?.DatabaseCleanup(e.Name, e.RetentionPeriod);
         }
 
         private void OnProxyEntityInvalidated(object sender, EntityInvalidatedEventArgs e)
@@ -802,7 +801,7 @@ namespace Lantedor.Sdk.Rest.RolePlugin
                     {
                         m_databaseConfiguration = config;
                         // Database configuration changed, so re-enable our plugin
-                        ((IDatabaseSupport)m_plugin).SetDatabaseInformation(GetPluginDatabaseConfig());
+                        m_plugin.SetDatabaseInformation(GetPluginDatabaseConfig());
                     }
                 }
             }
