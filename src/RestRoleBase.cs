@@ -244,10 +244,10 @@ namespace Lantedor.Sdk.Rest.RolePlugin
         /// </summary>
         private void UpdateRoleConfig()
         {
-            bool toBeUpdate = false;
+            bool toBeUpdated = false;
 
             var role = this.SharedProxy.EntityManager.GetEntity<IBORole>(this.RoleEntityGuid);
-            var ss = role.RoleServers;
+            var roleServers = role.RoleServers;
 
             var roleConfig = RestRoleConfig.Load(role.SpecificXml);
 
@@ -255,14 +255,14 @@ namespace Lantedor.Sdk.Rest.RolePlugin
             var newlist = new List<RestRoleConfig.AgentUrl>(roleConfig.Urls);
             foreach (var entry in roleConfig.Urls)
             {
-                if (!ss.ContainsKey(entry.ServerId))
+                if (!roleServers.ContainsKey(entry.ServerId))
                 {
-                    toBeUpdate = true;
+                    toBeUpdated = true;
                     newlist.RemoveAll(x => x.ServerId == entry.ServerId);
                 }
             }
 
-            if (toBeUpdate)
+            if (toBeUpdated)
             {
                 roleConfig.Urls = newlist;
 
