@@ -73,12 +73,11 @@ namespace Lantedor.Sdk.Rest.RolePlugin
         {
             // The plug-in's event and this class's private handler must share the name eventName;
             // if either is missing, the following calls throw and the caller's catch swallows it.
-            var mInfo = this.GetType().GetMethod(eventName, BindingFlags.Instance | BindingFlags.NonPublic); //method's name here!
-            EventInfo eInfo = type.GetEvent(eventName);
-            var shd = Delegate.CreateDelegate(eInfo.EventHandlerType, this, mInfo);
-            var addHandler = eInfo.GetAddMethod();
-            var addParameters = new object[] { shd }; //event handler ref here!
-            addHandler.Invoke(instance, addParameters);
+            var handlerMethod = this.GetType().GetMethod(eventName, BindingFlags.Instance | BindingFlags.NonPublic);
+            EventInfo eventInfo = type.GetEvent(eventName);
+            var handler = Delegate.CreateDelegate(eventInfo.EventHandlerType, this, handlerMethod);
+            var addHandler = eventInfo.GetAddMethod();
+            addHandler.Invoke(instance, new object[] { handler });
         }
 
         protected override void OnParentServiceLost(object sender, ServiceLostEventArgs e)
