@@ -32,10 +32,10 @@ namespace Lantedor.Sdk.Rest.RolePlugin
 
                 // Entries may list a file before its folder, so the parent folder is created per
                 // entry rather than relying on directory entries.
-                string destinationFile = Path.GetDirectoryName(completeFileName);
-                if (!System.IO.Directory.Exists(destinationFile))
+                string destinationFolder = Path.GetDirectoryName(completeFileName);
+                if (!System.IO.Directory.Exists(destinationFolder))
                 {
-                    System.IO.Directory.CreateDirectory(destinationFile);
+                    System.IO.Directory.CreateDirectory(destinationFolder);
                 }
 
                 // Extract file
