@@ -211,17 +211,13 @@ namespace Lantedor.Sdk.Rest.RolePlugin.Configuration
                     {
                         // Without a zip, ConfigToolHtml holds inline HTML, which is loaded
                         // together with the REST service URL.
-                        object htmlValue = config.ConfigToolHtml;
-                        if (htmlValue != null)
+                        string html = config.ConfigToolHtml;
+                        if (string.IsNullOrEmpty(html) == false)
                         {
-                            string html = htmlValue.ToString();
-                            if (string.IsNullOrEmpty(html) == false)
+                            this.Dispatcher.Invoke(() =>
                             {
-                                this.Dispatcher.Invoke(() =>
-                                {
-                                    m_view.Browser.LoadHtml(html, m_restService.GetUrl(false));
-                                });
-                            }
+                                m_view.Browser.LoadHtml(html, m_restService.GetUrl(false));
+                            });
                         }
                     }
                 }
